@@ -1,0 +1,79 @@
+namespace PWSPlugin2Net
+{
+    public class Invoker
+    {
+        /// <summary>
+        /// Success, cancel and fatal error keep the host's exit_state_t codes 1, 2 and 3.
+        /// </summary>
+        public enum ExitState : int
+        {
+            Succeed = 1,
+            Cancel = 2,
+            FatalError = 3,
+
+            None = 0
+        }
+
+        public enum Style : int
+        {
+            Invoke = 4,
+            Interrupt = 5
+        }
+
+        public delegate void Proc(ExitState state, RTValue result);
+
+        private unsafe TPWPInstance* instance;
+
+        private uint id;
+
+        private Proc callback;
+
+        public unsafe Invoker(TPWPInstance* pluginInstance, uint invokerId)
+        {
+            instance = pluginInstance;
+            id = invokerId;
+        }
+
+        /// <summary>
+        /// Translates the host exit state and forwards it to the registered callback, if there is
+        /// one.
+        /// </summary>
+        public void Callback(exit_state_t exitState, RTValue result)
+        {
+            ExitState state = ExitState.None;
+            if ((exit_state_t)1 == exitState)
+            {
+                state = ExitState.Succeed;
+            }
+            else if ((exit_state_t)2 == exitState)
+            {
+                state = ExitState.Cancel;
+            }
+            else
+            {
+                ExitState state2;
+                // Any code other than 1, 2 or 3 (for example 0 or 7) is reported as
+                // ExitState.None.
+                if ((exit_state_t)3 != exitState)
+                {
+                    state2 = state;
+                }
+                else
+                {
+                    state2 = ExitState.FatalError;
+                }
+                state = state2;
+            }
+            // When no callback is set, the result is dropped without error.
+            if (callback != null)
+            {
+                callback.Invoke(state, result);
+            }
+        }
+
+        public unsafe void UpdateInstance(TPWPInstance* pluginInstance)
+        {
+            instance = pluginInstance;
+        }
+    }
+}

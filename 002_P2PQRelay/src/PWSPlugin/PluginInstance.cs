@@ -1,0 +1,62 @@
+using System;
+using PWSPlugin2Net;
+
+namespace PWSPlugin
+{
+    public class PluginInstance : IPluginInstance
+    {
+        private Guid guid;
+        private PluginHost host;
+        private MenuItem menu1;
+        private Plugin parent;
+
+        public Guid Guid
+        {
+            get
+            {
+                return guid;
+            }
+        }
+
+        public PluginInstance(Plugin parent)
+        {
+            guid = Guid.NewGuid();
+            this.parent = parent;
+        }
+
+        public void Initialize(PluginHost host)
+        {
+            this.host = host;
+            // Adds a setup menu entry; choosing it opens the shared settings dialog.
+            menu1 = host.PluginMenu.Add(host.PluginMenu.GetSetupMenuName() + "\nP2P地震情報連携プラグインの設定", Menu.Style.ADD, 0, menu_cb);
+        }
+
+        public void Destroy()
+        {
+            parent.DestroyInstance(this);
+        }
+
+        private string msg;
+
+        public void Notify(string msg)
+        {
+            // The message is kept in a field because Synchronize takes no argument. A second
+            // Notify made before NotifySync runs replaces the first message.
+            this.msg = msg;
+            // Marshals the call onto the host's thread before it invokes the host's notify entry.
+            host.Synchronize(NotifySync);
+        }
+
+        private int NotifySync()
+        {
+            var invoker = host.CreateInvoker();
+            invoker.Invoke(Invoker.Style.PRIVATE_DISPATCH, "eV(S)", "NH_P2PQUAKE_Notify", null, new Object[] { msg });
+            return 0;
+        }
+
+        private void menu_cb(string item)
+        {
+            parent.ShowSettingDialog();
+        }
+    }
+}

@@ -71,6 +71,26 @@ namespace PWSPlugin2Net
             }
         }
 
+        /// <summary>
+        /// Asks the host to run fname with the arguments' strings; the host answers later through
+        /// PWPInvokeProc with this invoker's id, which reaches Callback.
+        /// </summary>
+        public unsafe void Invoke(Style style, string type, string fname, Proc callback, object[] args)
+        {
+            this.callback = callback;
+            int count = args == null ? 0 : args.Length;
+            char** argv = stackalloc char*[count];
+            PWPInvoke invoke = (PWPInvoke)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(instance->Invoke, typeof(PWPInvoke));
+            using (msclr.interop.marshal_context mc = new msclr.interop.marshal_context())
+            {
+                for (int i = 0; i < count; i++)
+                {
+                    argv[i] = mc.StringToPtr(args[i].ToString());
+                }
+                invoke(instance, (uint)style, mc.StringToPtr(type), mc.StringToPtr(fname), argv, count, id);
+            }
+        }
+
         public unsafe void UpdateInstance(TPWPInstance* pluginInstance)
         {
             instance = pluginInstance;

@@ -38,6 +38,31 @@ namespace PWSPlugin2Net
         }
 
         /// <summary>
+        /// Keeps the new item under its name and adds it to the host's menu.
+        /// </summary>
+        public unsafe MenuItem Add(string name, Style style, int position, MenuItem.Proc proc)
+        {
+            MenuItem item = new MenuItem(name, proc);
+            item.UpdateInstance(instance);
+            items.Add(name, item);
+            PWPAddMenu addMenu = (PWPAddMenu)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(instance->AddMenu, typeof(PWPAddMenu));
+            using (msclr.interop.marshal_context mc = new msclr.interop.marshal_context())
+            {
+                addMenu(instance, mc.StringToPtr(name), (int)style, position);
+            }
+            return item;
+        }
+
+        /// <summary>
+        /// The name of the host's setup menu, under which a plugin adds its settings item.
+        /// </summary>
+        public unsafe string GetSetupMenuName()
+        {
+            PWPGetSetupMenuName getSetupMenuName = (PWPGetSetupMenuName)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(instance->GetSetupMenuName, typeof(PWPGetSetupMenuName));
+            return new string(getSetupMenuName(instance));
+        }
+
+        /// <summary>
         /// An unknown name only writes a debug line and does not throw, for example "menu item Foo
         /// is not in items!".
         /// </summary>

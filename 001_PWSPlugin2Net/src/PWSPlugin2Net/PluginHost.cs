@@ -166,6 +166,33 @@ namespace PWSPlugin2Net
             return retval;
         }
         public delegate int SynchronizeProc();
+
+        /// <summary>
+        /// Registers proc under the lowest free key and asks the host to call back with that key
+        /// on its own thread, through PWCSynchronizeProc.
+        /// </summary>
+        unsafe public void Synchronize(SynchronizeProc proc)
+        {
+            uint key = 0;
+            while (synchronizers.ContainsKey(key))
+                key++;
+            synchronizers.Add(key, proc);
+            var synchronize = (PWPSynchronize)Marshal.GetDelegateForFunctionPointer(instance->Synchronize, typeof(PWPSynchronize));
+            synchronize(instance, key);
+        }
+
+        /// <summary>
+        /// Stores the host's current pointer and hands it to every part that calls the host.
+        /// </summary>
+        unsafe public void UpdateInstance(TPWPInstance* Instance)
+        {
+            instance = Instance;
+            systemFunctions.UpdateInstance(Instance);
+            pluginFunctions.UpdateInstance(Instance);
+            menu.UpdateInstance(Instance);
+            foreach (Invoker invoker in invokers.Values)
+                invoker.UpdateInstance(Instance);
+        }
         /// <summary>
         /// Destroys the plugin instance and then its timers; if Destroy throws, the exception is
         /// rethrown and the timers are left.

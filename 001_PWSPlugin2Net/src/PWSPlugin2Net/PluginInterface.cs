@@ -100,5 +100,61 @@ unsafe public partial class PluginInterface
         }
     }
 
+    public static bool PluginHostExists(TPWPInstance* instance)
+    {
+        return pInsts.ContainsKey( instance->Id );
+    }
+
+    public static PluginHost GetPluginHost(TPWPInstance* instance)
+    {
+        return pInsts[ instance->Id ];
+    }
+
+    /// <summary>
+    /// Loads the plugin assembly and creates its IPlugin the first time, then a host for this
+    /// instance. Returns 1 when a host was made, 0 when not.
+    /// </summary>
+    public static int NewPluginHost(TPWPInstance* instance, sbyte* vendor, sbyte* type)
+    {
+        try {
+            if ( plugin == null ) {
+                System.Reflection.Assembly asm = System.Reflection.Assembly.Load( assemblyName );
+                foreach ( Type t in asm.GetTypes() ) {
+                    if ( t.IsClass && !t.IsAbstract && typeof( IPlugin ).IsAssignableFrom( t ) ) {
+                        plugin = (IPlugin)Activator.CreateInstance( t );
+                        break;
+                    }
+                }
+                if ( plugin == null ) {
+                    return 0;
+                }
+            }
+            pInsts[ instance->Id ] = new PluginHost( plugin, instance );
+            return 1;
+        }
+        catch ( Exception ex ) {
+            System.Diagnostics.Debug.WriteLine( "PWSPlugin2Net::PluginInterface::NewPluginHost: " + ex );
+            return 0;
+        }
+    }
+
+    /// <summary>
+    /// Disposes and forgets the instance's host; with the last host gone, the plugin is destroyed
+    /// too, so that its own threads end.
+    /// </summary>
+    public static void DestroyPluginHost(TPWPInstance* instance)
+    {
+        if ( PluginHostExists( instance ) ) {
+            PluginHost host = GetPluginHost( instance );
+            pInsts.Remove( instance->Id );
+            host.Dispose();
+        }
+        if ( pInsts.Count == 0 && plugin != null ) {
+            IPlugin last = plugin;
+            plugin = null;
+            last.Destroy();
+        }
+    }
+
 } // unsafe class PluginInterface
 }

@@ -27,5 +27,13 @@ namespace PWSPlugin2Net
         {
             timerProc.Invoke();
         }
+
+        /// <summary>
+        /// Nothing creates a host timer here, so destroying one only drops its proc.
+        /// </summary>
+        public void Destroy()
+        {
+            timerProc = null;
+        }
     }
 }

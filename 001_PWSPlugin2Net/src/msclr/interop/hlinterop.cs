@@ -77,6 +77,17 @@ namespace msclr.interop
 
         }
 
+        /// <summary>
+        /// Copies the string to unmanaged UTF-16 memory that stays valid until this context is
+        /// disposed; null gives null.
+        /// </summary>
+        public unsafe char* StringToPtr(String _from)
+        {
+            char* _to;
+            _clean_up_list.AddLast(new UnicodeStringHolder(&_to, _from));
+            return _to;
+        }
+
         public class PendingCleanupToken
         {
         }

@@ -84,6 +84,18 @@ namespace Tests
                 PluginEntryPoints.PWCSynchronizeProc(Instance, key);
         }
 
+        /// <summary>Runs the Synchronize callbacks until the plugin has asked for one more Invoke.</summary>
+        public Invocation WaitForInvocation()
+        {
+            var count = Invocations.Count;
+            for (var tries = 0; Invocations.Count == count && tries < 100; tries++)
+            {
+                System.Threading.Thread.Sleep(50);
+                RunSynchronized();
+            }
+            return Invocations[count];
+        }
+
         public void Dispose()
         {
             PluginEntryPoints.PWCDestroyInstance(Instance);

@@ -46,7 +46,7 @@ namespace P2PQRelay
                 sendsock.DontFragment = true;
                 sendsock.EnableBroadcast = true;
                 sendsock.MulticastLoopback = true;
-                EndPoint send_ep = new IPEndPoint(IPAddress.Parse("255.255.255.255"), port);
+                EndPoint send_ep = new IPEndPoint(IPAddress.Parse(P2PQRelayClient_Net.Properties.Settings.Default.QueryAddr), port);
                 sendsock.SendTo(sendbuff, sendbuff.Length, SocketFlags.None, send_ep);
                 sendsock.Close();
                 sendsock = null;

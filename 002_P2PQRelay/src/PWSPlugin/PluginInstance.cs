@@ -28,7 +28,7 @@ namespace PWSPlugin
         {
             this.host = host;
             // Adds a setup menu entry; choosing it opens the shared settings dialog.
-            menu1 = host.PluginMenu.Add(host.PluginMenu.GetSetupMenuName() + "\nP2P地震情報連携プラグインの設定", Menu.Style.ADD, 0, menu_cb);
+            menu1 = host.PluginMenu.Add(host.PluginMenu.GetSetupMenuName() + "\nP2P地震情報連携プラグインの設定", Menu.Style.Default, 0, menu_cb);
         }
 
         public void Destroy()
@@ -50,7 +50,7 @@ namespace PWSPlugin
         private int NotifySync()
         {
             var invoker = host.CreateInvoker();
-            invoker.Invoke(Invoker.Style.PRIVATE_DISPATCH, "eV(S)", "NH_P2PQUAKE_Notify", null, new Object[] { msg });
+            invoker.Invoke(Invoker.Style.Invoke, "eV(S)", "NH_P2PQUAKE_Notify", null, new Object[] { msg });
             return 0;
         }
 

@@ -31,7 +31,7 @@ namespace P2PQRelayClient_Net
             // 
             // addressTextBox
             // 
-            this.addressTextBox.Location = new System.Drawing.Point(130, 42);
+            this.addressTextBox.Location = new System.Drawing.Point(150, 42);
             this.addressTextBox.Name = "addressTextBox";
             this.addressTextBox.Size = new System.Drawing.Size(150, 20);
             // 
@@ -44,11 +44,11 @@ namespace P2PQRelayClient_Net
             // 
             // portUpDown
             // 
-            this.portUpDown.Location = new System.Drawing.Point(130, 72);
+            this.portUpDown.Location = new System.Drawing.Point(150, 72);
             this.portUpDown.Maximum = new decimal(new int[] { 65535, 0, 0, 0 });
             this.portUpDown.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
             this.portUpDown.Name = "portUpDown";
-            this.portUpDown.Size = new System.Drawing.Size(80, 20);
+            this.portUpDown.Size = new System.Drawing.Size(100, 20);
             this.portUpDown.Value = new decimal(new int[] { 1, 0, 0, 0 });
             // 
             // errorLabel
@@ -60,7 +60,7 @@ namespace P2PQRelayClient_Net
             // 
             // okButton
             // 
-            this.okButton.Location = new System.Drawing.Point(124, 130);
+            this.okButton.Location = new System.Drawing.Point(144, 130);
             this.okButton.Name = "okButton";
             this.okButton.Size = new System.Drawing.Size(75, 25);
             this.okButton.Text = "OK";
@@ -68,7 +68,7 @@ namespace P2PQRelayClient_Net
             // 
             // cancelButton
             // 
-            this.cancelButton.Location = new System.Drawing.Point(205, 130);
+            this.cancelButton.Location = new System.Drawing.Point(225, 130);
             this.cancelButton.Name = "cancelButton";
             this.cancelButton.Size = new System.Drawing.Size(75, 25);
             this.cancelButton.Text = "キャンセル";
@@ -78,7 +78,7 @@ namespace P2PQRelayClient_Net
             // 
             this.AcceptButton = this.okButton;
             this.CancelButton = this.cancelButton;
-            this.ClientSize = new System.Drawing.Size(292, 167);
+            this.ClientSize = new System.Drawing.Size(312, 167);
             this.Controls.Add(this.autoDetectCheckBox);
             this.Controls.Add(this.addressLabel);
             this.Controls.Add(this.addressTextBox);

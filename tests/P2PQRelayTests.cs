@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -72,7 +74,6 @@ namespace Tests
         {
             var client = new Client { Address = IPAddress.Loopback, Port = port };
             client.OnReceived += (s, e) => events.Add("received " + e.Message);
-            client.OnConnected += (s, e) => { };
             client.OnDisconnected += (s, e) => events.Add("disconnected");
             client.OnConnectionFailed += (s, e) => events.Add("failed");
             return client;
@@ -90,10 +91,16 @@ namespace Tests
                 {
                     RelayPeer.Send(link, "P2PQRelay/1.0 Other text");
                     Thread.Sleep(500);
-                    RelayPeer.Send(link, "P2PQRelay/1.0 Relay 震度3");
-                    string seen;
-                    Assert.True(events.TryTake(out seen, 5000));
-                    Assert.Equal("received 震度3", seen);
+                    // One message split across writes, then two in one write.
+                    RelayPeer.Send(link, "P2PQRelay/1.0 Relay 震");
+                    Thread.Sleep(20);
+                    RelayPeer.Send(link, "度3");
+                    RelayPeer.Send(link, "P2PQRelay/1.0 Relay 震度1P2PQRelay/1.0 Relay 震度2");
+                    var seen = new string[3];
+                    for (var i = 0; i < seen.Length; i++)
+                        Assert.True(events.TryTake(out seen[i], 5000));
+                    Array.Sort(seen, StringComparer.Ordinal);
+                    Assert.Equal(new[] { "received 震度1", "received 震度2", "received 震度3" }, seen);
 
                     // Unanswered, the link would be dropped after about 10 s.
                     var heartbeats = 0;
@@ -103,12 +110,17 @@ namespace Tests
                         if (RelayPeer.Receive(link, 100) == "P2PQRelay/1.0 Heartbeat")
                         {
                             heartbeats++;
-                            RelayPeer.Send(link, "P2PQRelay/1.0 Heartbeat OK");
+                            RelayPeer.Send(link, "P2PQRelay/1.0 Heartbeat OKP2PQRelay/1.0 Relay " + heartbeats);
                         }
                     }
                     Assert.InRange(heartbeats, 2, 3);
                     Assert.True(client.IsConnected);
-                    Assert.Empty(events);
+                    // Each reply carried a relay message too, and the link was kept.
+                    var replies = new List<string>();
+                    string item;
+                    while (events.TryTake(out item))
+                        replies.Add(item);
+                    Assert.Equal(Enumerable.Range(1, heartbeats).Select(n => "received " + n), replies);
                 }
                 string closed;
                 Assert.True(events.TryTake(out closed, 5000));
@@ -126,7 +138,10 @@ namespace Tests
             listener.Stop();
 
             var events = new BlockingCollection<string>();
-            NewClient(port, events).Start();
+            var client = NewClient(port, events);
+            client.Start();
+            // Stopped while it connects, it waits for the connect to fail and no longer.
+            Assert.True(System.Threading.Tasks.Task.Run(() => client.Stop()).Wait(5000));
             string seen;
             Assert.True(events.TryTake(out seen, 5000));
             Assert.Equal("failed", seen);

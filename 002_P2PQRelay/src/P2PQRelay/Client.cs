@@ -69,6 +69,8 @@ namespace P2PQRelay
             }
 
             connected = false;
+            // Set before the thread starts, so that a Stop made while it connects is not undone.
+            isRunning = true;
             thread = new Thread(Run);
             thread.Start();
         }
@@ -88,8 +90,7 @@ namespace P2PQRelay
 
         /// <summary>
         /// Runs on its own thread: connects once, then reads until stopped or the link is judged
-        /// dead. Every exit path after a successful connect reaches stoppedSignal.Set, which Stop
-        /// waits on.
+        /// dead. Every exit path reaches stoppedSignal.Set, which Stop waits on.
         /// </summary>
         private void Run()
         {
@@ -97,8 +98,6 @@ namespace P2PQRelay
 
             try
             {
-                // A failed connect returns without setting stoppedSignal; Stop does not block then
-                // only if the thread has already ended.
                 tcp.Connect(Address, Port);
             }
             catch (Exception e)
@@ -111,6 +110,9 @@ namespace P2PQRelay
                     // thread; EndInvoke is called in the callback to complete each async call.
                     OnConnectionFailed.BeginInvoke(this, args, ar => ((EventHandler<ConnectionFailedEventArgs>)ar.AsyncState).EndInvoke(ar), OnConnectionFailed);
                 }
+                tcp.Close();
+                isRunning = false;
+                stoppedSignal.Set();
                 return;
             }
 
@@ -146,8 +148,6 @@ namespace P2PQRelay
             var heartbeat = Encoding.UTF8.GetBytes("P2PQRelay/1.0 Heartbeat");
             var idle_count = 0;
             var wait_count = 0;
-            // Set here rather than in Start, so isRunning is false until the socket is connected.
-            isRunning = true;
 
             while (isRunning)
             {
@@ -171,12 +171,12 @@ namespace P2PQRelay
                             }
                         }), readWaitHandle);
 
-                        // OnConnected is raised once, when the first read is posted, and is not
-                        // checked for null, so a subscriber must be attached before Start.
+                        // OnConnected is raised once, when the first read is posted.
                         if (!connected)
                         {
                             connected = true;
-                            OnConnected.BeginInvoke(this, null, x => ((EventHandler)x.AsyncState).EndInvoke(x), OnConnected);
+                            if (OnConnected != null)
+                                OnConnected.BeginInvoke(this, null, x => ((EventHandler)x.AsyncState).EndInvoke(x), OnConnected);
                         }
 
                         while (true)
@@ -214,11 +214,20 @@ namespace P2PQRelay
 
                                     if (ar2.IsCompleted)
                                     {
-                                        evt.Set();
+                                        try
+                                        {
+                                            ns.EndWrite(ar2);
+                                            evt.Set();
+                                        }
+                                        catch (Exception)
+                                        {
+                                            // A failed write leaves the event unset, so the wait
+                                            // below treats the link as lost.
+                                        }
                                     }
                                 }), writeWaitHandle);
 
-                                // If a heartbeat write does not complete within 1 s, the link is
+                                // If a heartbeat write does not succeed within 1 s, the link is
                                 // treated as lost.
                                 if (!writeWaitHandle.WaitOne(1000))
                                 {
@@ -230,6 +239,7 @@ namespace P2PQRelay
                                     return;
                                 }
 
+                                writeWaitHandle.Close();
                                 idle_count = 0;
                             }
 
@@ -241,6 +251,7 @@ namespace P2PQRelay
                             }
                         }
 
+                        readWaitHandle.Close();
                         bytes = ns.EndRead(ar);
 
                         // A read of 0 bytes means the peer closed the stream.
@@ -256,24 +267,32 @@ namespace P2PQRelay
 
                         ms.Write(buff, 0, bytes);
 
-                    } while (ns.DataAvailable);
+                        // Messages have no delimiter: a burst of reads ends only when no more
+                        // data comes within 100 ms (polled every 10 ms), so that a message split
+                        // across segments stays whole.
+                    } while (SpinWait.SpinUntil(() => { Thread.Sleep(10); return ns.DataAvailable; }, 100));
 
-                    var recv = Encoding.UTF8.GetString(ms.ToArray());
-
-                    // The prefix is removed and the rest is passed on as is. Any text other than a
-                    // relay message or an exact heartbeat reply is ignored.
-                    if (recv.StartsWith("P2PQRelay/1.0 Relay "))// Data Relay
+                    // Each message starts with the protocol name, so a burst that holds several
+                    // (a relay message and a heartbeat reply, say) is cut there.
+                    foreach (var part in Encoding.UTF8.GetString(ms.ToArray()).Split(new[] { "P2PQRelay/1.0 " }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        if (OnReceived != null)
+                        var recv = "P2PQRelay/1.0 " + part;
+
+                        // The prefix is removed and the rest is passed on as is. Any text other than a
+                        // relay message or an exact heartbeat reply is ignored.
+                        if (recv.StartsWith("P2PQRelay/1.0 Relay "))// Data Relay
                         {
-                            var e = new ReceivedEventArgs();
-                            e.Message = recv.Substring("P2PQRelay/1.0 Relay ".Length);
-                            OnReceived.BeginInvoke(this, e, ar => ((EventHandler<ReceivedEventArgs>)ar.AsyncState).EndInvoke(ar), OnReceived);
+                            if (OnReceived != null)
+                            {
+                                var e = new ReceivedEventArgs();
+                                e.Message = recv.Substring("P2PQRelay/1.0 Relay ".Length);
+                                OnReceived.BeginInvoke(this, e, ar => ((EventHandler<ReceivedEventArgs>)ar.AsyncState).EndInvoke(ar), OnReceived);
+                            }
                         }
-                    }
-                    else if (recv == "P2PQRelay/1.0 Heartbeat OK") // Heartbeat response
-                    {
-                        wait_count = 0;
+                        else if (recv == "P2PQRelay/1.0 Heartbeat OK") // Heartbeat response
+                        {
+                            wait_count = 0;
+                        }
                     }
                 }
             }

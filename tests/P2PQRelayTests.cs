@@ -15,10 +15,14 @@ namespace Tests
 {
     public class P2PQRelayTests
     {
+        /// <summary>
+        /// Set in memory only; IsUpgraded keeps a plugin from reloading the settings on its start.
+        /// </summary>
         private static void QueryOnLoopback(RelayPeer peer)
         {
             Settings.Default["QueryAddr"] = "127.0.0.1";
             Settings.Default.QueryPort = peer.UdpPort;
+            Settings.Default.IsUpgraded = true;
         }
 
         [Fact]
@@ -46,6 +50,29 @@ namespace Tests
                 }
                 // Destroying the instance stops the plugin's client, which closes its link.
                 Assert.Equal("", RelayPeer.Receive(link, 5000));
+            }
+        }
+
+        [Fact]
+        public void PluginRetriesAnEmptyConfiguredAddress()
+        {
+            using (var peer = new RelayPeer())
+            {
+                // Saved, as the plugin reloads the settings when it upgrades them.
+                Settings.Default.EnableAutoDetect = false;
+                Settings.Default.CommIpAddr = "";
+                Settings.Default.IsUpgraded = false;
+                Settings.Default.Save();
+                using (var host = new TestHost(1))
+                {
+                    host.NewInstance("P2PQRelayClient_Net");
+                    Assert.True(Settings.Default.IsUpgraded);
+                    Thread.Sleep(500);
+                    Settings.Default.CommIpAddr = "127.0.0.1";
+                    Settings.Default.CommPort = peer.TcpPort;
+                    // The retry comes after the first cool time, about 2 s.
+                    peer.Accept().Close();
+                }
             }
         }
 

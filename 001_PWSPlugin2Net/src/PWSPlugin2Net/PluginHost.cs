@@ -147,12 +147,16 @@ namespace PWSPlugin2Net
         unsafe public int Callback_Synchronize(TPWPInstance* Instance, uint nCallbackKey)
         {
             UpdateInstance(Instance);
-            if (!synchronizers.ContainsKey(nCallbackKey))
-                return -1;
+            SynchronizeProc proc;
             // Each synchronizer runs at most once: it is removed before being called, so a
             // throwing proc is still gone.
-            var proc = synchronizers[nCallbackKey];
-            synchronizers.Remove(nCallbackKey);
+            lock (synchronizers)
+            {
+                if (!synchronizers.ContainsKey(nCallbackKey))
+                    return -1;
+                proc = synchronizers[nCallbackKey];
+                synchronizers.Remove(nCallbackKey);
+            }
             int retval;
             try
             {
@@ -169,14 +173,17 @@ namespace PWSPlugin2Net
 
         /// <summary>
         /// Registers proc under the lowest free key and asks the host to call back with that key
-        /// on its own thread, through PWCSynchronizeProc.
+        /// on its own thread, through PWCSynchronizeProc. It may be called from any thread.
         /// </summary>
         unsafe public void Synchronize(SynchronizeProc proc)
         {
             uint key = 0;
-            while (synchronizers.ContainsKey(key))
-                key++;
-            synchronizers.Add(key, proc);
+            lock (synchronizers)
+            {
+                while (synchronizers.ContainsKey(key))
+                    key++;
+                synchronizers.Add(key, proc);
+            }
             var synchronize = (PWPSynchronize)Marshal.GetDelegateForFunctionPointer(instance->Synchronize, typeof(PWPSynchronize));
             synchronize(instance, key);
         }

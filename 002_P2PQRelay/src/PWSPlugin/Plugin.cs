@@ -26,10 +26,12 @@ namespace PWSPlugin
         {
             instances = new Dictionary<Guid, PluginInstance>();
 
-            // Settings are upgraded when IsUpgraded is true.
-            if (P2PQRelayClient_Net.Properties.Settings.Default.IsUpgraded)
+            // A new version starts with IsUpgraded false: its settings are taken over from the
+            // previous version once.
+            if (!P2PQRelayClient_Net.Properties.Settings.Default.IsUpgraded)
             {
                 P2PQRelayClient_Net.Properties.Settings.Default.Upgrade();
+                P2PQRelayClient_Net.Properties.Settings.Default.IsUpgraded = true;
                 P2PQRelayClient_Net.Properties.Settings.Default.Save();
             }
 
@@ -39,18 +41,28 @@ namespace PWSPlugin
         public PWSPlugin2Net.IPluginInstance CreateNewInstance()
         {
             var inst = new PluginInstance(this);
-            instances.Add(inst.Guid, inst);
+            // instances is also read by Notify, on the client's threads.
+            lock (instances)
+            {
+                instances.Add(inst.Guid, inst);
+            }
             return inst;
         }
 
         public void DestroyInstance(PluginInstance inst)
         {
-            instances.Remove(inst.Guid);
+            lock (instances)
+            {
+                instances.Remove(inst.Guid);
+            }
         }
 
         public void Destroy()
         {
-            instances.Clear();
+            lock (instances)
+            {
+                instances.Clear();
+            }
             StopClient();
         }
 
@@ -89,7 +101,15 @@ namespace PWSPlugin
 
         private void Notify(string msg)
         {
-            foreach (var inst in instances.Values)
+            // A copy is taken under the lock, so that the host's thread, which adds and removes
+            // instances, is not held up while the host is asked to synchronize.
+            List<PluginInstance> targets;
+            lock (instances)
+            {
+                targets = new List<PluginInstance>(instances.Values);
+            }
+
+            foreach (var inst in targets)
             {
                 inst.Notify(msg);
             }
@@ -98,6 +118,8 @@ namespace PWSPlugin
         private void StartClient()
         {
             clientStopped = new AutoResetEvent(false);
+            // Set before the thread starts, so that a StopClient made before it runs is not undone.
+            isClientRunning = true;
             clientThread = new Thread(ClientThread);
             clientThread.Start();
         }
@@ -121,7 +143,8 @@ namespace PWSPlugin
 
         /// <summary>
         /// Each pass of the loop takes about 100 ms when sleeping. Failures raise clientFailed from
-        /// Client events, and the next pass drops the client and the address and then backs off.
+        /// Client events or a bad configured address, and the next pass drops the client and the
+        /// address and then backs off.
         /// </summary>
         private void ClientThread()
         {
@@ -131,7 +154,6 @@ namespace PWSPlugin
             var retry_count = 0;
             IPEndPoint serverAddress = null;
             client = null;
-            isClientRunning = true;
 
             while (isClientRunning)
             {
@@ -261,9 +283,17 @@ namespace PWSPlugin
             else
             {
                 result = new IPEndPoint(0, 0);
-                // With auto-detect off, a configured address that is empty or invalid makes Parse
-                // throw, out of this thread.
-                result.Address = IPAddress.Parse(P2PQRelayClient_Net.Properties.Settings.Default.CommIpAddr);
+                IPAddress address;
+
+                // With auto-detect off, a configured address that is empty or invalid counts as a
+                // failure: the loop retries after its cool time.
+                if (!IPAddress.TryParse(P2PQRelayClient_Net.Properties.Settings.Default.CommIpAddr, out address))
+                {
+                    clientFailed.Set();
+                    return null;
+                }
+
+                result.Address = address;
                 result.Port = P2PQRelayClient_Net.Properties.Settings.Default.CommPort;
             }
 

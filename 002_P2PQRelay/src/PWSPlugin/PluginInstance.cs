@@ -36,18 +36,14 @@ namespace PWSPlugin
             parent.DestroyInstance(this);
         }
 
-        private string msg;
-
         public void Notify(string msg)
         {
-            // The message is kept in a field because Synchronize takes no argument. A second
-            // Notify made before NotifySync runs replaces the first message.
-            this.msg = msg;
+            // Synchronize takes no argument, so each call keeps its own message in a closure.
             // Marshals the call onto the host's thread before it invokes the host's notify entry.
-            host.Synchronize(NotifySync);
+            host.Synchronize(() => NotifySync(msg));
         }
 
-        private int NotifySync()
+        private int NotifySync(string msg)
         {
             var invoker = host.CreateInvoker();
             invoker.Invoke(Invoker.Style.Invoke, "eV(S)", "NH_P2PQUAKE_Notify", null, new Object[] { msg });

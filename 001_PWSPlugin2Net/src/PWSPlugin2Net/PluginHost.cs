@@ -204,7 +204,7 @@ namespace PWSPlugin2Net
         /// Destroys the plugin instance and then its timers; if Destroy throws, the exception is
         /// rethrown and the timers are left.
         /// </summary>
-        void eo()
+        void DestroyPluginInstance()
         {
             try
             {
@@ -215,9 +215,9 @@ namespace PWSPlugin2Net
                 MessageBox.Show(ex.ToString(), "LibPWSPlugin2Net");
                 throw ex;
             }
-            ep();
+            DestroyTimers();
         }
-        void ep()
+        void DestroyTimers()
         {
             // Timers are destroyed but kept in the table.
             foreach (Timer timer in timers.Values)
@@ -236,11 +236,11 @@ namespace PWSPlugin2Net
 			// Finalization skips the plugin instance and only destroys timers.
 			if (disposing)
 			{
-				this.eo();
+				this.DestroyPluginInstance();
 			}
 			else
 			{
-				this.ep();
+				this.DestroyTimers();
 			}
 		}        
         public void Dispose()

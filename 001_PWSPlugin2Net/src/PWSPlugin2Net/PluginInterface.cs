@@ -22,7 +22,7 @@ unsafe public partial class PluginInterface
 
     public static void SetPluginAssembly( sbyte* name ) 
     {
-        assemblyName = Module1.ToManagedString( name );
+        assemblyName = NativeInterop.ToManagedString( name );
     }
 
     /// <summary>

@@ -33,10 +33,10 @@ namespace msclr.interop
         {
             foreach ( var item in this._clean_up_list )
             {
-                var thiss = item as System.IDisposable;
-                if ( thiss != null )
+                var disposable = item as System.IDisposable;
+                if ( disposable != null )
                 {
-                    ((System.IDisposable)thiss).Dispose();
+                    disposable.Dispose();
                 }
             }
         }
@@ -70,7 +70,7 @@ namespace msclr.interop
                 }
 
                 var count = (int)(p - _from);
-                retVal = PWSPlugin2Net.Module1.ci( _from, (uint)count);
+                retVal = PWSPlugin2Net.NativeInterop.ToManagedString( _from, (uint)count);
             }
 
             return retVal;
@@ -145,9 +145,9 @@ namespace msclr.interop
 
 		void __dispose()
 		{
-			    // Frees through Module1 instead of Marshal because this memory is released by that
-			    // module.
-			    Module1.FreeMemory( (void*)_ptr );
+			    // Frees through NativeInterop instead of Marshal because that class releases this
+			    // memory.
+			    NativeInterop.FreeMemory( (void*)_ptr );
 		}
 
     [HandleProcessCorruptedStateExceptions]
@@ -155,7 +155,7 @@ namespace msclr.interop
 		{
             if ( disposing ) // destructor
             {
-                    Module1.FreeMemory( (void*)_ptr );
+                    NativeInterop.FreeMemory( (void*)_ptr );
             }
             else // finalizer
             {

@@ -4,7 +4,7 @@ namespace PWSPlugin2Net
     /// Conversions between the host's ANSI strings and managed strings, and the release of the
     /// unmanaged memory that the interop helpers hold.
     /// </summary>
-    internal static unsafe class Module1
+    internal static unsafe class NativeInterop
     {
         /// <summary>
         /// A null pointer gives null.
@@ -20,7 +20,7 @@ namespace PWSPlugin2Net
         /// <summary>
         /// Converts count bytes in the platform's ANSI encoding (UTF-8 under Mono).
         /// </summary>
-        public static string ci(sbyte* text, uint count)
+        public static string ToManagedString(sbyte* text, uint count)
         {
             return new string(text, 0, (int)count, System.Text.Encoding.Default);
         }

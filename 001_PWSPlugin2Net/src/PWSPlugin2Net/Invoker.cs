@@ -40,6 +40,7 @@ namespace PWSPlugin2Net
         /// </summary>
         public void Callback(exit_state_t exitState, RTValue result)
         {
+            // Any code other than 1, 2 or 3 (for example 0 or 7) is reported as ExitState.None.
             ExitState state = ExitState.None;
             if ((exit_state_t)1 == exitState)
             {
@@ -49,20 +50,9 @@ namespace PWSPlugin2Net
             {
                 state = ExitState.Cancel;
             }
-            else
+            else if ((exit_state_t)3 == exitState)
             {
-                ExitState state2;
-                // Any code other than 1, 2 or 3 (for example 0 or 7) is reported as
-                // ExitState.None.
-                if ((exit_state_t)3 != exitState)
-                {
-                    state2 = state;
-                }
-                else
-                {
-                    state2 = ExitState.FatalError;
-                }
-                state = state2;
+                state = ExitState.FatalError;
             }
             // When no callback is set, the result is dropped without error.
             if (callback != null)

@@ -26,14 +26,9 @@ namespace PWSPlugin2Net
         public unsafe void UpdateInstance(TPWPInstance* pluginInstance)
         {
             instance = pluginInstance;
-            System.Collections.Generic.Dictionary<string, MenuItem>.ValueCollection.Enumerator enumerator = items.Values.GetEnumerator();
-            if (enumerator.MoveNext())
+            foreach (MenuItem item in items.Values)
             {
-                do
-                {
-                    enumerator.Current.UpdateInstance(pluginInstance);
-                }
-                while (enumerator.MoveNext());
+                item.UpdateInstance(pluginInstance);
             }
         }
 
@@ -70,12 +65,7 @@ namespace PWSPlugin2Net
         {
             if (!items.ContainsKey(name))
             {
-                object[] obj = new object[2]
-                {
-                    "PWSPlugin2Net::Menu::Call",
-                    name
-                };
-                System.Diagnostics.Debug.WriteLine("{0}: menu item {1} is not in items!", obj);
+                System.Diagnostics.Debug.WriteLine("{0}: menu item {1} is not in items!", "PWSPlugin2Net::Menu::Call", name);
             }
             else
             {

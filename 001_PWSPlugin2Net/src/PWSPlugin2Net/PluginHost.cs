@@ -63,7 +63,7 @@ namespace PWSPlugin2Net
 
         unsafe public Invoker CreateInvoker()
         {
-            Debug.WriteLine("PWSPlugin2Net::PluginHost::CreateInvoker" + ": called");
+            Debug.WriteLine("PWSPlugin2Net::PluginHost::CreateInvoker: called");
             // Uses the lowest free key; if all keys up to uint.MaxValue - 2 are taken, null is
             // returned.
             for (uint i = 0; i < uint.MaxValue - 1; i++)

@@ -64,7 +64,7 @@ namespace msclr.interop
                 {
                     do
                     {
-                        p = (p + 1);
+                        p++;
                     }
                     while ( (*p) != 0 );
                 }

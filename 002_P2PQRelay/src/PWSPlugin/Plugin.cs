@@ -130,11 +130,10 @@ namespace PWSPlugin
 
             if (clientThread != null && clientThread.IsAlive)
             {
-                // Waits at most 10 s. clientThread is cleared only if the loop signalled in time;
-                // the name timedout actually holds that success flag.
-                var timedout = clientStopped.WaitOne(10000);
+                // Waits at most 10 s. clientThread is cleared only if the loop signalled in time.
+                var stopped = clientStopped.WaitOne(10000);
 
-                if (timedout)
+                if (stopped)
                 {
                     clientThread = null;
                 }

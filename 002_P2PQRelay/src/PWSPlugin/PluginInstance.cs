@@ -7,7 +7,7 @@ namespace PWSPlugin
     {
         private Guid guid;
         private PluginHost host;
-        private MenuItem menu1;
+        private MenuItem settingMenuItem;
         private Plugin parent;
 
         public Guid Guid
@@ -28,7 +28,7 @@ namespace PWSPlugin
         {
             this.host = host;
             // Adds a setup menu entry; choosing it opens the shared settings dialog.
-            menu1 = host.PluginMenu.Add(host.PluginMenu.GetSetupMenuName() + "\nP2P地震情報連携プラグインの設定", Menu.Style.Default, 0, menu_cb);
+            settingMenuItem = host.PluginMenu.Add(host.PluginMenu.GetSetupMenuName() + "\nP2P地震情報連携プラグインの設定", Menu.Style.Default, 0, menu_cb);
         }
 
         public void Destroy()
